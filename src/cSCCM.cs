@@ -613,7 +613,7 @@ namespace TSVar2MVVar
                     XmlNodeList SequenceChildrens = soapResult.SelectNodes(@"//expression");
                     foreach (var eachnode in SequenceChildrens)
                     {
-                        Console.WriteLine((string)eachnode);
+                        Console.WriteLine(((XmlNode)eachnode).InnerText);
                     }
                 }
             } catch (Exception s)
@@ -799,9 +799,9 @@ namespace TSVar2MVVar
                 string collectionQuery = "SELECT Name FROM SMS_FullCollectionMembership WHERE CollectionID = '" + EscapeWql(depcollID) + "'";
                 foreach (IResultObject collectionMember in connection.QueryProcessor.ExecuteQuery(collectionQuery))
                 {
-                    // This is a substring match, so PC1 also matches PC10. Any failure, including
-                    // a null name, returns false.
-                    if (collectionMember["Name"].StringValue.ToString().Trim().ToLower().Contains(netBiosName.ToLower().Trim()))
+                    // The whole trimmed name is compared, ignoring case, so PC1 does not match
+                    // PC10. Any failure, including a null name, returns false.
+                    if (collectionMember["Name"].StringValue.ToString().Trim().Equals(netBiosName.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
