@@ -22,20 +22,17 @@ namespace Stubs
             {
                 return null;
             }
-            lock (loaded)
+            if (!loaded.TryGetValue(name, out XElement root))
             {
-                if (!loaded.TryGetValue(name, out XElement root))
+                string path = Path.Combine(AppContext.BaseDirectory, "data", name.ToLowerInvariant() + ".xml");
+                if (!File.Exists(path))
                 {
-                    string path = Path.Combine(AppContext.BaseDirectory, "data", name.ToLowerInvariant() + ".xml");
-                    if (!File.Exists(path))
-                    {
-                        return null;
-                    }
-                    root = XDocument.Load(path).Root;
-                    loaded[name] = root;
+                    return null;
                 }
-                return root;
+                root = XDocument.Load(path).Root;
+                loaded[name] = root;
             }
+            return root;
         }
 
         /// <summary>

@@ -34,12 +34,17 @@ namespace TSVar2MVVar.Tests
             return Tmux("capture-pane", "-p", "-S", "-300", "-t", session) ?? "";
         }
 
-        private string WaitFor(string text)
+        private static int Count(string screen, string text)
+        {
+            return screen.Split(text).Length - 1;
+        }
+
+        private string WaitFor(string text, int times = 1)
         {
             for (DateTime end = DateTime.Now.AddSeconds(60); DateTime.Now < end; Thread.Sleep(200))
             {
                 string screen = Screen();
-                if (screen.Contains(text))
+                if (Count(screen, text) >= times)
                 {
                     return screen;
                 }
@@ -56,9 +61,9 @@ namespace TSVar2MVVar.Tests
 
         /// <summary>
         /// Starts the program, types the six answers and returns the screen at the continue prompt;
-        /// N then ends the program.
+        /// Y then runs the check again, and N ends the program.
         /// </summary>
-        private string Run(string server)
+        private (string First, string Again) Run(string server)
         {
             string program = Path.Combine(AppContext.BaseDirectory, "TSVar2MVVar.dll");
             Assert.NotNull(Tmux("new-session", "-d", "-s", session, "-x", "150", "-y", "50", "dotnet \"" + program + "\""));
@@ -75,12 +80,14 @@ namespace TSVar2MVVar.Tests
                 Answer("Enter your User Name :", "admin");
                 Answer("Enter your password :", "secret");
                 string screen = WaitFor("Do you want to continue (Y / N ) :");
+                Tmux("send-keys", "-t", session, "Y");
+                string again = WaitFor("Do you want to continue (Y / N ) :", 2);
                 Tmux("send-keys", "-t", session, "N");
                 for (DateTime end = DateTime.Now.AddSeconds(30); Tmux("has-session", "-t", session) != null; Thread.Sleep(200))
                 {
                     Assert.True(DateTime.Now < end, "N did not end the program");
                 }
-                return screen;
+                return (screen, again);
             }
             finally
             {
@@ -91,7 +98,7 @@ namespace TSVar2MVVar.Tests
         [Fact]
         public void ListsTheDistributionPointsTheItemsAndTheMissingItems()
         {
-            string screen = Run("sccm01.corp.example");
+            (string screen, string again) = Run("sccm01.corp.example");
 
             Assert.Contains("Enter Domain FQDN : corp.example\n", screen);
             Assert.Contains("Enter your password : ******\n", screen);
@@ -113,15 +120,17 @@ namespace TSVar2MVVar.Tests
             Assert.Contains("PS100003 | PKG, DRV, OS, WinPE | Source Version :    2 | Latitude Drivers", notFound);
             Assert.DoesNotContain("PS100001", notFound);
             Assert.DoesNotContain("PS100004", notFound);
+            Assert.Equal(2, Count(again, "Items NOT found in atleast one"));
         }
 
         [Fact]
         public void AServerWithNoSiteShowsTheError()
         {
-            string screen = Run("nosite.corp.example");
+            (string screen, string again) = Run("nosite.corp.example");
 
-            Assert.Contains("Error : Check your input settings and server status.", screen);
-            Assert.DoesNotContain("Assigned distribution points", screen);
+            Assert.Equal(1, Count(screen, "Error : Check your input settings and server status."));
+            Assert.Equal(2, Count(again, "Error : Check your input settings and server status."));
+            Assert.DoesNotContain("Assigned distribution points", again);
         }
     }
 }
