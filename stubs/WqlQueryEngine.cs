@@ -156,6 +156,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
             }
             string columns = statement.Groups["columns"].Value.Trim();
             string[] selected = columns == "*" ? null : columns.Split(',').Select(PropertyName).ToArray();
+            Func<XName, bool> isSelected = name => selected == null || selected.Contains(name.LocalName, StringComparer.OrdinalIgnoreCase);
 
             List<IResultObject> rows = new List<IResultObject>();
             foreach (XElement instance in site.Elements())
@@ -163,8 +164,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
                 if (instance.Name.LocalName.Equals(statement.Groups["class"].Value, StringComparison.OrdinalIgnoreCase)
                     && conditions.All(c => c.Item2.Any(value => DataFiles.Is(instance, c.Item1, value))))
                 {
-                    XElement row = new XElement(instance.Name, instance.Attributes().Concat<XObject>(instance.Elements())
-                        .Where(p => selected == null || selected.Contains(p is XAttribute ? ((XAttribute)p).Name.LocalName : ((XElement)p).Name.LocalName, StringComparer.OrdinalIgnoreCase)));
+                    XElement row = new XElement(instance.Name, instance.Attributes().Where(a => isSelected(a.Name)), instance.Elements().Where(e => isSelected(e.Name)));
                     rows.Add(new ResultObject(site, row, instance));
                 }
             }
