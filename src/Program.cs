@@ -221,12 +221,12 @@ namespace TSVar2MVVar
                 // A null systemName throws on Trim and is caught below, so it also yields false.
                 if (systemName.Trim() != null && systemName.Trim() != "")
                 {
-                    System.DirectoryServices.DirectoryEntry objOU = new System.DirectoryServices.DirectoryEntry("LDAP://dc01.corp.example/" + ComputerStatgingOU.Replace("LDAP://", "").Replace("ldap://", ""),
+                    using System.DirectoryServices.DirectoryEntry objOU = new System.DirectoryServices.DirectoryEntry("LDAP://dc01.corp.example/" + ComputerStatgingOU.Replace("LDAP://", "").Replace("ldap://", ""),
                         userName + "@" + domain, password, System.DirectoryServices.AuthenticationTypes.Secure | System.DirectoryServices.AuthenticationTypes.ServerBind);
                     // The numbered lines mark how far creation got before a failure.
                     System.Console.WriteLine("1");
 
-                    System.DirectoryServices.DirectoryEntry objComputer = objOU.Children.Add("CN=" + systemName, "Computer");
+                    using System.DirectoryServices.DirectoryEntry objComputer = objOU.Children.Add("CN=" + systemName, "Computer");
                     System.Console.WriteLine("2");
 
                     // Computer accounts take the system name plus a trailing "$" as
@@ -271,7 +271,7 @@ namespace TSVar2MVVar
 
                 // The context binds with user@domain and no container, so the search covers the
                 // whole domain.
-                System.DirectoryServices.AccountManagement.PrincipalContext pcContext = new System.DirectoryServices.AccountManagement.PrincipalContext(
+                using System.DirectoryServices.AccountManagement.PrincipalContext pcContext = new System.DirectoryServices.AccountManagement.PrincipalContext(
                     System.DirectoryServices.AccountManagement.ContextType.Domain, domain, null, userName + "@" + domain, password);
 
                 using (System.DirectoryServices.AccountManagement.PrincipalSearcher searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher())

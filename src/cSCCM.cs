@@ -640,7 +640,7 @@ namespace TSVar2MVVar
             }
         }
 
-        public void mergeSMSIDs(WqlConnectionManager connection, string SMSID)
+        public bool mergeSMSIDs(WqlConnectionManager connection, string SMSID)
         {
             try
             {
@@ -649,8 +649,12 @@ namespace TSVar2MVVar
                 methodargs.Add("Action", 1);
 
                 connection.ExecuteMethod("SMS_PendingRegistrationRecord", "ResolvePendingRegistrationRecord", methodargs);
+                return true;
             }
-            catch { }
+            catch
+            {
+                return false;
+            }
         }
 
 
@@ -686,9 +690,13 @@ namespace TSVar2MVVar
                 {
                     #region[ set app names ]
                     IResultObject appNameVar = connection.CreateEmbeddedObjectInstance("SMS_MachineVariable");
-                    // Names are SCCMTSUI plus a three-digit counter starting at 1 on every call.
-                    // For example, the 12th name gives SCCMTSUI012, and the 1000th gets four
-                    // digits.
+                    // Names are SCCMTSUI plus a three-digit counter starting at 1, and numbers
+                    // whose names the computer already has are skipped. For example, the 12th
+                    // name gives SCCMTSUI012, and the 1000th gets four digits.
+                    while (GetArrayList.Exists(v => v["Name"].StringValue.Equals("SCCMTSUI" + intForVarName.ToString().PadLeft(3, '0'), StringComparison.OrdinalIgnoreCase)))
+                    {
+                        intForVarName++;
+                    }
                     appNameVar["Name"].StringValue = "SCCMTSUI" + intForVarName.ToString().PadLeft(3, '0');
                     appNameVar["Value"].StringValue = strAppName;
                     appNameVar["IsMasked"].BooleanValue = mask;

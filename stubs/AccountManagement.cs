@@ -14,7 +14,7 @@ namespace System.DirectoryServices.AccountManagement
         Domain
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         internal readonly XElement Directory;
 
@@ -25,6 +25,10 @@ namespace System.DirectoryServices.AccountManagement
             {
                 throw new InvalidOperationException("No directory for domain " + name);
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -17,7 +17,7 @@ namespace System.DirectoryServices
         ServerBind = 512
     }
 
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly XElement directory;
         private readonly XElement data;
@@ -63,6 +63,10 @@ namespace System.DirectoryServices
         internal DirectoryEntry AddChild(string name, string schemaClassName)
         {
             return new DirectoryEntry(directory, new XElement(schemaClassName, new XAttribute("DN", name + "," + DN)));
+        }
+
+        public void Dispose()
+        {
         }
 
         /// <summary>

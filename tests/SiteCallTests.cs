@@ -118,8 +118,10 @@ namespace TSVar2MVVar.Tests
             // PC01 has settings with one variable; PC10 has none, so they are created.
             sccm.CreateComputerVariable(connection, true, 16777220, new List<string> { "Notepad++", "7-Zip" });
             sccm.CreateComputerVariable(connection, false, 16777223, new List<string> { "Visio" });
+            // A second call numbers on after the names the computer already has.
+            sccm.CreateComputerVariable(connection, true, 16777220, new List<string> { "Git" });
 
-            Assert.Equal(new[] { "OSDComputerName=PC01,False", "SCCMTSUI001=Notepad++,True", "SCCMTSUI002=7-Zip,True" }, Variables(16777220));
+            Assert.Equal(new[] { "OSDComputerName=PC01,False", "SCCMTSUI001=Notepad++,True", "SCCMTSUI002=7-Zip,True", "SCCMTSUI003=Git,True" }, Variables(16777220));
             Assert.Equal(new[] { "SCCMTSUI001=Visio,False" }, Variables(16777223));
         }
 
