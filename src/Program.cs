@@ -20,18 +20,18 @@ namespace TSVar2MVVar
 
             string strDomain = "";
             System.Console.Write("Enter Domain FQDN : ");
-            ConsoleKeyInfo kie;
+            ConsoleKeyInfo kiDomain;
             do
             {
                 // ReadKey(true) suppresses the console echo so the loop controls what is shown.
                 // The char is written back for normal fields and as "*" for the password.
-                kie = Console.ReadKey(true);
-                if (kie.Key != ConsoleKey.Backspace && kie.Key != ConsoleKey.Enter)
+                kiDomain = Console.ReadKey(true);
+                if (kiDomain.Key != ConsoleKey.Backspace && kiDomain.Key != ConsoleKey.Enter)
                 {
-                    strDomain += kie.KeyChar;
-                    Console.Write(kie.KeyChar);
+                    strDomain += kiDomain.KeyChar;
+                    Console.Write(kiDomain.KeyChar);
                 }
-                else if (kie.Key == ConsoleKey.Backspace && strDomain.Length > 0)
+                else if (kiDomain.Key == ConsoleKey.Backspace && strDomain.Length > 0)
                 {
                     strDomain = strDomain.Substring(0, strDomain.Length - 1);
                     // Backspace, space, backspace moves the cursor back and blanks the erased char
@@ -40,115 +40,115 @@ namespace TSVar2MVVar
                     Console.Write("\b \b");
                 }
             }
-            while (kie.Key != ConsoleKey.Enter || strDomain.Trim() == "");
+            while (kiDomain.Key != ConsoleKey.Enter || strDomain.Trim() == "");
 
             System.Console.WriteLine();
             System.Console.WriteLine();
             string strSCCMServer = "";
             System.Console.Write("Enter SCCM server FQDN : ");
-            ConsoleKeyInfo kiffe;
+            ConsoleKeyInfo kiSCCMServer;
             do
             {
-                kiffe = Console.ReadKey(true);
-                if (kiffe.Key != ConsoleKey.Backspace && kiffe.Key != ConsoleKey.Enter)
+                kiSCCMServer = Console.ReadKey(true);
+                if (kiSCCMServer.Key != ConsoleKey.Backspace && kiSCCMServer.Key != ConsoleKey.Enter)
                 {
-                    strSCCMServer += kiffe.KeyChar;
-                    Console.Write(kiffe.KeyChar);
+                    strSCCMServer += kiSCCMServer.KeyChar;
+                    Console.Write(kiSCCMServer.KeyChar);
                 }
-                else if (kiffe.Key == ConsoleKey.Backspace && strSCCMServer.Length > 0)
+                else if (kiSCCMServer.Key == ConsoleKey.Backspace && strSCCMServer.Length > 0)
                 {
                     strSCCMServer = strSCCMServer.Substring(0, strSCCMServer.Length - 1);
                     Console.Write("\b \b");
                 }
             }
-            while (kiffe.Key != ConsoleKey.Enter || strSCCMServer.Trim() == "");
+            while (kiSCCMServer.Key != ConsoleKey.Enter || strSCCMServer.Trim() == "");
 
             System.Console.WriteLine();
             System.Console.WriteLine();
             string stSiteCode = "";
             System.Console.Write("Enter SCCM Sitecode : ");
-            ConsoleKeyInfo kuffe;
+            ConsoleKeyInfo kiSiteCode;
             do
             {
-                kuffe = Console.ReadKey(true);
-                if (kuffe.Key != ConsoleKey.Backspace && kuffe.Key != ConsoleKey.Enter)
+                kiSiteCode = Console.ReadKey(true);
+                if (kiSiteCode.Key != ConsoleKey.Backspace && kiSiteCode.Key != ConsoleKey.Enter)
                 {
-                    stSiteCode += kuffe.KeyChar;
-                    Console.Write(kuffe.KeyChar);
+                    stSiteCode += kiSiteCode.KeyChar;
+                    Console.Write(kiSiteCode.KeyChar);
                 }
-                else if (kuffe.Key == ConsoleKey.Backspace && stSiteCode.Length > 0)
+                else if (kiSiteCode.Key == ConsoleKey.Backspace && stSiteCode.Length > 0)
                 {
                     stSiteCode = stSiteCode.Substring(0, stSiteCode.Length - 1);
                     Console.Write("\b \b");
                 }
             }
-            while (kuffe.Key != ConsoleKey.Enter || stSiteCode.Trim() == "");
+            while (kiSiteCode.Key != ConsoleKey.Enter || stSiteCode.Trim() == "");
 
             System.Console.WriteLine();
             System.Console.WriteLine();
             string stTaskSequencePackageID = "";
             System.Console.Write("Enter SCCM Tasksequence PackageID : ");
-            ConsoleKeyInfo kaffe;
+            ConsoleKeyInfo kiPackageID;
             do
             {
-                kaffe = Console.ReadKey(true);
-                if (kaffe.Key != ConsoleKey.Backspace && kaffe.Key != ConsoleKey.Enter)
+                kiPackageID = Console.ReadKey(true);
+                if (kiPackageID.Key != ConsoleKey.Backspace && kiPackageID.Key != ConsoleKey.Enter)
                 {
-                    stTaskSequencePackageID += kaffe.KeyChar;
-                    Console.Write(kaffe.KeyChar);
+                    stTaskSequencePackageID += kiPackageID.KeyChar;
+                    Console.Write(kiPackageID.KeyChar);
                 }
-                else if (kaffe.Key == ConsoleKey.Backspace && stTaskSequencePackageID.Length > 0)
+                else if (kiPackageID.Key == ConsoleKey.Backspace && stTaskSequencePackageID.Length > 0)
                 {
                     stTaskSequencePackageID = stTaskSequencePackageID.Substring(0, stTaskSequencePackageID.Length - 1);
                     Console.Write("\b \b");
                 }
             }
-            while (kaffe.Key != ConsoleKey.Enter || stTaskSequencePackageID.Trim() == "");
+            while (kiPackageID.Key != ConsoleKey.Enter || stTaskSequencePackageID.Trim() == "");
 
 
             System.Console.WriteLine();
             System.Console.WriteLine();
-            string strUserMame = "";
+            string strUserName = "";
             System.Console.Write("Enter your User Name : ");
-            ConsoleKeyInfo kuiffe;
+            ConsoleKeyInfo kiUserName;
             do
             {
-                kuiffe = Console.ReadKey(true);
-                if (kuiffe.Key != ConsoleKey.Backspace && kuiffe.Key != ConsoleKey.Enter)
+                kiUserName = Console.ReadKey(true);
+                if (kiUserName.Key != ConsoleKey.Backspace && kiUserName.Key != ConsoleKey.Enter)
                 {
-                    strUserMame += kuiffe.KeyChar;
-                    Console.Write(kuiffe.KeyChar);
+                    strUserName += kiUserName.KeyChar;
+                    Console.Write(kiUserName.KeyChar);
                 }
-                else if (kuiffe.Key == ConsoleKey.Backspace && strUserMame.Length > 0)
+                else if (kiUserName.Key == ConsoleKey.Backspace && strUserName.Length > 0)
                 {
-                    strUserMame = strUserMame.Substring(0, strUserMame.Length - 1);
+                    strUserName = strUserName.Substring(0, strUserName.Length - 1);
                     Console.Write("\b \b");
                 }
             }
-            while (kuiffe.Key != ConsoleKey.Enter || strUserMame.Trim() == "");
+            while (kiUserName.Key != ConsoleKey.Enter || strUserName.Trim() == "");
 
             System.Console.WriteLine();
             System.Console.WriteLine();
             string strPassword = "";
             System.Console.Write("Enter your password : ");
-            ConsoleKeyInfo kieff;
+            ConsoleKeyInfo kiPassword;
             do
             {
-                kieff = Console.ReadKey(true);
-                if (kieff.Key != ConsoleKey.Backspace && kieff.Key != ConsoleKey.Enter)
+                kiPassword = Console.ReadKey(true);
+                if (kiPassword.Key != ConsoleKey.Backspace && kiPassword.Key != ConsoleKey.Enter)
                 {
-                    strPassword += kieff.KeyChar;
+                    strPassword += kiPassword.KeyChar;
                     // The password is masked with one "*" per key, so backspace handling lines up
                     // with the stored length.
                     Console.Write("*");
                 }
-                else if (kieff.Key == ConsoleKey.Backspace && strPassword.Length > 0)
+                else if (kiPassword.Key == ConsoleKey.Backspace && strPassword.Length > 0)
                 {
                     strPassword = strPassword.Substring(0, strPassword.Length - 1);
                     Console.Write("\b \b");
                 }
             }
-            while (kieff.Key != ConsoleKey.Enter || strPassword.Trim() == "");
+            while (kiPassword.Key != ConsoleKey.Enter || strPassword.Trim() == "");
 
             System.Console.WriteLine();
             System.Console.WriteLine();
@@ -159,13 +159,13 @@ namespace TSVar2MVVar
             { 
                 // Connect is evaluated first. Any failure there or in the listing lands in the
                 // catch, which shows one generic message and no details.
-                _clSCCM.mListTSDepItems(_clSCCM.Connect(strSCCMServer, strDomain, strUserMame, strPassword), strSCCMServer, stSiteCode, stTaskSequencePackageID);
+                _clSCCM.mListTSDepItems(_clSCCM.Connect(strSCCMServer, strDomain, strUserName, strPassword), strSCCMServer, stSiteCode, stTaskSequencePackageID);
             }
             catch
             {
                 System.Console.WriteLine("Error : Check your input settings and server status.");
             }
-            bool stIsIterativeRun = false;
+            bool isIterativeRun = false;
             ConsoleKeyInfo cKeyInfo;
             while (true)
             {
@@ -192,8 +192,8 @@ namespace TSVar2MVVar
                 }
                 // Y repeats the listing with the inputs from the first pass. There is no way to
                 // change them without restarting.
-                stIsIterativeRun = cKeyInfo.Key == ConsoleKey.Y;
-                if (!stIsIterativeRun)
+                isIterativeRun = cKeyInfo.Key == ConsoleKey.Y;
+                if (!isIterativeRun)
                 {
                     break;
                 }
@@ -201,7 +201,7 @@ namespace TSVar2MVVar
                 {
                     System.Console.WriteLine();
                     System.Console.WriteLine();
-                    _clSCCM.mListTSDepItems(_clSCCM.Connect(strSCCMServer, strDomain, strUserMame, strPassword), strSCCMServer, stSiteCode, stTaskSequencePackageID);
+                    _clSCCM.mListTSDepItems(_clSCCM.Connect(strSCCMServer, strDomain, strUserName, strPassword), strSCCMServer, stSiteCode, stTaskSequencePackageID);
                 }
                 catch{
                     System.Console.WriteLine("Error : Check your input settings and server status.");
