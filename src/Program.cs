@@ -214,14 +214,14 @@ namespace TSVar2MVVar
         /// succeeds. It returns false on a blank name or on any exception, after printing its
         /// message.
         /// </summary>
-        public static bool mAddComputer(string ComputerStatgingOU, string systemName, string userName, string password, string domain)
+        public static bool mAddComputer(string ComputerStagingOU, string systemName, string userName, string password, string domain)
         {
             try
             {
                 // A null systemName throws on Trim and is caught below, so it also yields false.
                 if (systemName.Trim() != null && systemName.Trim() != "")
                 {
-                    using System.DirectoryServices.DirectoryEntry objOU = new System.DirectoryServices.DirectoryEntry("LDAP://dc01.corp.example/" + ComputerStatgingOU.Replace("LDAP://", "").Replace("ldap://", ""),
+                    using System.DirectoryServices.DirectoryEntry objOU = new System.DirectoryServices.DirectoryEntry("LDAP://dc01.corp.example/" + ComputerStagingOU.Replace("LDAP://", "").Replace("ldap://", ""),
                         userName + "@" + domain, password, System.DirectoryServices.AuthenticationTypes.Secure | System.DirectoryServices.AuthenticationTypes.ServerBind);
                     // The numbered lines mark how far creation got before a failure.
                     System.Console.WriteLine("1");
@@ -291,8 +291,7 @@ namespace TSVar2MVVar
                         {
                             // Only computer members are considered. Users and nested groups give
                             // null here and are skipped.
-                            System.DirectoryServices.AccountManagement.ComputerPrincipal cp = (System.DirectoryServices.AccountManagement.ComputerPrincipal)(p as
-                                System.DirectoryServices.AccountManagement.ComputerPrincipal);
+                            System.DirectoryServices.AccountManagement.ComputerPrincipal cp = p as System.DirectoryServices.AccountManagement.ComputerPrincipal;
                             if (cp != null)
                             {
                                 if (!string.IsNullOrEmpty(cp.SamAccountName))
