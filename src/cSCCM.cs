@@ -18,10 +18,10 @@ namespace TSVar2MVVar
     {
         #region [ Console spinner ]
 
-        public class ConsoleSpiner
+        public class ConsoleSpinner
         {
             int counter;
-            public ConsoleSpiner()
+            public ConsoleSpinner()
             {
                 counter = 0;
             }
@@ -280,12 +280,12 @@ namespace TSVar2MVVar
 
         public void mListTSDepItems(WqlConnectionManager oConnection, string sccmservername, string sccmSiteCode, string sccmTSPackageID)
         {
-            ConsoleSpiner progSpin = new ConsoleSpiner();
+            ConsoleSpinner progSpin = new ConsoleSpinner();
             using (StringWriter writer = new StringWriter())
             {
                 List<string> dpList = new List<string>();
                 List<string> OutList_Found = new List<string>();
-                List<string> OutList_NOtFound = new List<string>();
+                List<string> OutList_NotFound = new List<string>();
 
 
                 progSpin.Turn();
@@ -303,20 +303,20 @@ namespace TSVar2MVVar
                     #region[ Variables ]
                     string PackageID = "";
                     string Name = "";
-                    int SorceVersion = 0;
+                    int SourceVersion = 0;
                     #endregion
 
                     #region[ Get Variables]
                     try { PackageID = App["PackageID"].StringValue; } catch { }
                     try { Name = App["Name"].StringValue; } catch { }
-                    try { SorceVersion = App["SourceVersion"].IntegerValue; } catch { }
+                    try { SourceVersion = App["SourceVersion"].IntegerValue; } catch { }
                     #endregion
 
                     // Rows without an ID or name, or without a positive version, are skipped. A
                     // failed read leaves the default value in place, so such a row is skipped too.
-                    if (!(PackageID == "" || Name == "" || SorceVersion <= 0))
+                    if (!(PackageID == "" || Name == "" || SourceVersion <= 0))
                     {
-                        ListOfApps.Add(new Tuple<string, string, int>(PackageID, Name, SorceVersion));
+                        ListOfApps.Add(new Tuple<string, string, int>(PackageID, Name, SourceVersion));
                     }
                 }
                 // Removes rows that repeat the same ID, name and version.
@@ -332,15 +332,15 @@ namespace TSVar2MVVar
                     progSpin.Turn();
                     #region[ Variables ]
                     string PackageID = "";
-                    int SorceVersion = 0;
+                    int SourceVersion = 0;
                     #endregion
 
                     #region[ Get Variables]
                     try { PackageID = App["PackageID"].StringValue; } catch { }
-                    try { SorceVersion = App["SourceVersion"].IntegerValue; } catch { }
+                    try { SourceVersion = App["SourceVersion"].IntegerValue; } catch { }
                     #endregion
 
-                    if (!(PackageID == "" || SorceVersion <= 0))
+                    if (!(PackageID == "" || SourceVersion <= 0))
                     {
                         // The seed has version 0, so any real entry with a positive version
                         // replaces it. After the loop this holds the highest SourceVersion for the
@@ -383,16 +383,16 @@ namespace TSVar2MVVar
                     #region[ Variables ]
                     string PackageID = "";
                     string Name = "";
-                    int SorceVersion = 0;
+                    int SourceVersion = 0;
                     #endregion
 
                     #region[ Get Variables]
                     try { PackageID = App["PackageID"].StringValue; } catch { }
                     try { Name = App["Name"].StringValue; } catch { }
-                    try { SorceVersion = App["SourceVersion"].IntegerValue; } catch { }
+                    try { SourceVersion = App["SourceVersion"].IntegerValue; } catch { }
                     #endregion
 
-                    if (!(PackageID == "" || SorceVersion <= 0))
+                    if (!(PackageID == "" || SourceVersion <= 0))
                     {
                         Tuple<string, string, int> MAppInfo = new Tuple<string, string, int>("", "", 0);
                         foreach (Tuple<string, string, int> eachApp in ListOfApps)
@@ -516,11 +516,11 @@ namespace TSVar2MVVar
                     progSpin.Turn();
                     if (eachConfig.Item4)
                     {
-                        OutList_NOtFound.Add(eachConfig.Item1.Trim().ToUpper() + " |     APPLICATION     | Source Version : " + eachConfig.Item3.ToString().PadLeft(4, ' ') + " | " + eachConfig.Item2.Trim());
+                        OutList_NotFound.Add(eachConfig.Item1.Trim().ToUpper() + " |     APPLICATION     | Source Version : " + eachConfig.Item3.ToString().PadLeft(4, ' ') + " | " + eachConfig.Item2.Trim());
                     }
                     else
                     {
-                        OutList_NOtFound.Add(eachConfig.Item1.Trim().ToUpper() + " | PKG, DRV, OS, WinPE | Source Version : " + eachConfig.Item3.ToString().PadLeft(4, ' ') + " | " + eachConfig.Item2.Trim());
+                        OutList_NotFound.Add(eachConfig.Item1.Trim().ToUpper() + " | PKG, DRV, OS, WinPE | Source Version : " + eachConfig.Item3.ToString().PadLeft(4, ' ') + " | " + eachConfig.Item2.Trim());
                     }
                 }
 
@@ -580,13 +580,13 @@ namespace TSVar2MVVar
                 Console.WriteLine();
                 // This section depends only on the not-found list, so "All good." means every
                 // referenced item had at least one location record.
-                if (OutList_NOtFound.Count <= 0)
+                if (OutList_NotFound.Count <= 0)
                 {
                     Console.WriteLine("All good.");
                 }
                 else
                 {
-                    foreach (string strdp in OutList_NOtFound)
+                    foreach (string strdp in OutList_NotFound)
                     {
                         progSpin.Turn();
                         Console.WriteLine(strdp);
