@@ -142,7 +142,7 @@ namespace TSVar2MVVar
                         {
                             // Only applications in the sccmtsi category, compared
                             // case-insensitively, go on to the XML check.
-                            if (category.ToString().ToLower().Equals("sccmtsi", StringComparison.OrdinalIgnoreCase))
+                            if (category.ToLower().Equals("sccmtsi", StringComparison.OrdinalIgnoreCase))
                             {
                                 try
                                 {
@@ -182,7 +182,7 @@ namespace TSVar2MVVar
                     try
                     {
                         // Lists only collections limited to the sccmtsi collection.
-                        if (collection["LimitToCollectionName"].StringValue.ToString().ToLower().Equals("sccmtsi", StringComparison.OrdinalIgnoreCase))
+                        if (collection["LimitToCollectionName"].StringValue.ToLower().Equals("sccmtsi", StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine(collection["Name"].StringValue.ToString());
                         }
@@ -199,19 +199,19 @@ namespace TSVar2MVVar
             try
             {
                 // Only deployments of feature type 7 to the sccmtsi collection are read.
-                IResultObject collections = oConnection.QueryProcessor.ExecuteQuery("Select SoftwareName,DeploymentID, CollectionName From SMS_DeploymentSummary Where CollectionName=\"sccmtsi\" and FeatureType=7");
-                foreach (IResultObject collection in collections)
+                IResultObject deployments = oConnection.QueryProcessor.ExecuteQuery("Select SoftwareName,DeploymentID, CollectionName From SMS_DeploymentSummary Where CollectionName=\"sccmtsi\" and FeatureType=7");
+                foreach (IResultObject deployment in deployments)
                 {
                     try
                     {
-                        Console.WriteLine(collection["SoftwareName"].StringValue.ToString());
-                        IResultObject packagerecord =  oConnection.GetInstance("SMS_TaskSequencePackage.Name=" + collection["SoftwareName"].StringValue.ToString());
+                        Console.WriteLine(deployment["SoftwareName"].StringValue.ToString());
+                        IResultObject packagerecord =  oConnection.GetInstance("SMS_TaskSequencePackage.Name=" + deployment["SoftwareName"].StringValue.ToString());
                         string packageXML = packagerecord["Sequence"].StringValue;
                         if (packageXML.ToLower().IndexOf("autoinstall") > 0)
                         {
                             try
                             {
-                                Console.WriteLine(collection["LocalizedDisplayName"].StringValue.ToString());
+                                Console.WriteLine(deployment["LocalizedDisplayName"].StringValue.ToString());
                             }
                             catch { }
                         }
@@ -249,23 +249,23 @@ namespace TSVar2MVVar
 
             try
             {
-                IResultObject collections = oConnection.QueryProcessor.ExecuteQuery("Select PackageID From SMS_TaskSequencePackage Where Name = \"MIDARA Build Sequence for X64 Machines Version 10.1\"");
-                foreach (IResultObject collection in collections)
+                IResultObject packages = oConnection.QueryProcessor.ExecuteQuery("Select PackageID From SMS_TaskSequencePackage Where Name = \"MIDARA Build Sequence for X64 Machines Version 10.1\"");
+                foreach (IResultObject package in packages)
                 {
                     try
                     {
                         // Only object types 257 and 259 are requested. The branches below label
                         // them Image and Upgrade Package.
-                        IResultObject collection1s = oConnection.QueryProcessor.ExecuteQuery("Select ObjectName,ObjectType From SMS_TaskSequencePackageReference Where ObjectType IN (257,259) and SMS_TaskSequencePackageReference.PackageID = \"" + EscapeWql(collection["PackageID"].StringValue.ToString().Trim()) + "\"");
-                        foreach (IResultObject ojt1 in collection1s)
+                        IResultObject references = oConnection.QueryProcessor.ExecuteQuery("Select ObjectName,ObjectType From SMS_TaskSequencePackageReference Where ObjectType IN (257,259) and SMS_TaskSequencePackageReference.PackageID = \"" + EscapeWql(package["PackageID"].StringValue.Trim()) + "\"");
+                        foreach (IResultObject reference in references)
                         {
                             try
                             {
-                                if (ojt1["ObjectType"].StringValue.ToString().Trim().Equals("257"))
-                                { Console.WriteLine(ojt1["ObjectName"].StringValue.ToString().Trim() + " Image"); }
-                                else if (ojt1["ObjectType"].StringValue.ToString().Trim().Equals("259"))
+                                if (reference["ObjectType"].StringValue.Trim().Equals("257"))
+                                { Console.WriteLine(reference["ObjectName"].StringValue.Trim() + " Image"); }
+                                else if (reference["ObjectType"].StringValue.Trim().Equals("259"))
                                 {
-                                    Console.WriteLine(ojt1["ObjectName"].StringValue.ToString().Trim() + " Upgrade Package");
+                                    Console.WriteLine(reference["ObjectName"].StringValue.Trim() + " Upgrade Package");
                                 }
                             }
                             catch { }
@@ -611,9 +611,9 @@ namespace TSVar2MVVar
                     soapResult.LoadXml(package["Sequence"].StringValue);
                     // Selects every expression element anywhere in the sequence XML.
                     XmlNodeList SequenceChildrens = soapResult.SelectNodes(@"//expression");
-                    foreach (var eachnode in SequenceChildrens)
+                    foreach (XmlNode eachnode in SequenceChildrens)
                     {
-                        Console.WriteLine(((XmlNode)eachnode).InnerText);
+                        Console.WriteLine(eachnode.InnerText);
                     }
                 }
             } catch (Exception s)
@@ -682,10 +682,9 @@ namespace TSVar2MVVar
                     computerInstance.Get();
                 }
 
-                var size = AppNames.Count;
                 int intForVarName = 1;
                 // Existing variables are kept, and the new ones are appended after them.
-                List<IResultObject> GetArrayList = computerInstance.GetArrayItems("MachineVariables");
+                List<IResultObject> machineVariables = computerInstance.GetArrayItems("MachineVariables");
                 foreach (string strAppName in AppNames)
                 {
                     #region[ set app names ]
@@ -693,19 +692,19 @@ namespace TSVar2MVVar
                     // Names are SCCMTSUI plus a three-digit counter starting at 1, and numbers
                     // whose names the computer already has are skipped. For example, the 12th
                     // name gives SCCMTSUI012, and the 1000th gets four digits.
-                    while (GetArrayList.Exists(v => v["Name"].StringValue.Equals("SCCMTSUI" + intForVarName.ToString().PadLeft(3, '0'), StringComparison.OrdinalIgnoreCase)))
+                    while (machineVariables.Exists(v => v["Name"].StringValue.Equals("SCCMTSUI" + intForVarName.ToString().PadLeft(3, '0'), StringComparison.OrdinalIgnoreCase)))
                     {
                         intForVarName++;
                     }
                     appNameVar["Name"].StringValue = "SCCMTSUI" + intForVarName.ToString().PadLeft(3, '0');
                     appNameVar["Value"].StringValue = strAppName;
                     appNameVar["IsMasked"].BooleanValue = mask;
-                    GetArrayList.Add(appNameVar);
+                    machineVariables.Add(appNameVar);
                     intForVarName++;
                     #endregion
                 }
                 // The array is written back whole, and nothing is stored until Put runs.
-                computerInstance.SetArrayItems("MachineVariables", GetArrayList);
+                computerInstance.SetArrayItems("MachineVariables", machineVariables);
                 computerInstance.Put();
 
             }
@@ -809,7 +808,7 @@ namespace TSVar2MVVar
                 {
                     // The whole trimmed name is compared, ignoring case, so PC1 does not match
                     // PC10. Any failure, including a null name, returns false.
-                    if (collectionMember["Name"].StringValue.ToString().Trim().Equals(netBiosName.Trim(), StringComparison.OrdinalIgnoreCase))
+                    if (collectionMember["Name"].StringValue.Trim().Equals(netBiosName.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
